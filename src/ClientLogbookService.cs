@@ -78,4 +78,7 @@ public sealed class ClientLogbookSubmission
     /// update.
     /// </summary>
     public string Status => IsRead ? "Read" : "New";
+
+    /// <summary>SubmittedAt in the format of ComputerService's LastSeen, for the log book grid.</summary>
+    public string SubmittedDisplay => SubmittedAt.ToString("MMM d, yyyy h:mm tt");
 }

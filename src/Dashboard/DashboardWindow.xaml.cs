@@ -549,6 +549,13 @@ namespace belvonix.Dashboard
             }
         }
 
+        private void RemoveTransferFile_Click(object sender, RoutedEventArgs e)
+        {
+            // Each Remove button's Tag is bound to its row's TransferFileRow.
+            if ((sender as FrameworkElement)?.Tag is TransferFileRow file)
+                LocalTransferFiles.Remove(file);
+        }
+
         /// <summary>
         /// Divides by 1024 until the value drops below 1024 or the unit reaches TB. For example,
         /// 1536 bytes becomes "1.5 KB" and 512 bytes stays "512 B" with no decimal place.

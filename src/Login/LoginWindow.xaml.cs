@@ -35,7 +35,7 @@ public partial class LoginWindow : Window
             return;
 
         var focusedElement = Keyboard.FocusedElement;
-        if (focusedElement is not TextBox and not PasswordBox)
+        if (focusedElement is not TextBox and not System.Windows.Controls.PasswordBox)
             return;
 
         e.Handled = true;
