@@ -37,8 +37,7 @@ CREATE TABLE IF NOT EXISTS client_commands (
     payload TEXT NOT NULL,
     status VARCHAR(20) NOT NULL,
     requested_by VARCHAR(50) NOT NULL,
-    created_at DATETIME NOT NULL,
-    INDEX (computer_id)
+    created_at DATETIME NOT NULL
 );
 
 -- Codes that pair a new client PC, valid until expires_at.
