@@ -79,6 +79,9 @@ public sealed class ClientLogbookSubmission
     /// </summary>
     public string Status => IsRead ? "Read" : "New";
 
-    /// <summary>SubmittedAt in the format of ComputerService's LastSeen, for the log book grid.</summary>
-    public string SubmittedDisplay => SubmittedAt.ToString("MMM d, yyyy h:mm tt");
+    /// <summary>
+    /// SubmittedAt, stored in UTC, in local time and the format of ComputerService's LastSeen, for
+    /// the log book grid.
+    /// </summary>
+    public string SubmittedDisplay => SubmittedAt.ToLocalTime().ToString("MMM d, yyyy h:mm tt");
 }

@@ -1,7 +1,8 @@
 /*
  * Lists active client PCs from the computers table, sorted by name, and decides which are online.
  * The database works out the online flag against its own UTC clock, so the client's clock plays no
- * part. Each row becomes a ComputerRecord with display-ready Status and LastSeen strings.
+ * part. Each row becomes a ComputerRecord with display-ready Status and LastSeen strings; LastSeen
+ * turns the stored UTC time into this PC's local time.
  */
 using MySql.Data.MySqlClient;
 
@@ -54,7 +55,7 @@ public sealed class ComputerService
                 Name = reader.GetString(nameOrdinal),
                 IsOnline = isOnline,
                 Status = isOnline ? "Online" : "Offline",
-                LastSeen = lastSeen.HasValue ? lastSeen.Value.ToString("MMM d, yyyy h:mm tt") : "Never"
+                LastSeen = lastSeen.HasValue ? lastSeen.Value.ToLocalTime().ToString("MMM d, yyyy h:mm tt") : "Never"
             });
         }
 

@@ -39,4 +39,16 @@ public class ClientLogbookServiceTests
         Assert.Equal(3, submissions.Count);
         Assert.All(submissions, s => Assert.Equal("Read", s.Status));
     }
+
+    [Fact]
+    public async Task SubmittedDisplay_ShowsTheStoredUtcTimeInLocalTime()
+    {
+        TestDatabase.Query("UPDATE client_logbook_submissions SET submitted_at = '2026-03-01 10:00:00'");
+
+        await TestDatabase.InTimeZoneAsync("Etc/GMT-5", async () =>
+        {
+            var submissions = await service.GetLatestAsync(1);
+            Assert.Equal(new DateTime(2026, 3, 1, 15, 0, 0).ToString("MMM d, yyyy h:mm tt"), submissions[0].SubmittedDisplay);
+        });
+    }
 }

@@ -40,4 +40,16 @@ public class ComputerServiceTests
 
         Assert.Equal(["LAB-PC-01", "LAB-PC-03"], computers.Select(c => c.Name));
     }
+
+    [Fact]
+    public async Task LastSeenIsShownInTheLocalTimeZone()
+    {
+        AddComputer("PC-A", "'2026-03-01 10:00:00'");
+
+        await TestDatabase.InTimeZoneAsync("Etc/GMT-5", async () =>
+        {
+            var computers = await service.GetActiveComputersAsync();
+            Assert.Equal(new DateTime(2026, 3, 1, 15, 0, 0).ToString("MMM d, yyyy h:mm tt"), computers[0].LastSeen);
+        });
+    }
 }

@@ -1,6 +1,7 @@
 /*
- * Test helper: empties every table before a test and runs the SQL that stands in for the client
- * agent and the students' logbook. Tests share one database, so none run in parallel.
+ * Test helper: empties every table before a test, runs the SQL that stands in for the client agent
+ * and the students' logbook, and runs a check in another local time zone. Tests share one database
+ * and the process's time zone, so none run in parallel.
  */
 using MySql.Data.MySqlClient;
 
@@ -30,5 +31,22 @@ public static class TestDatabase
             command.Parameters.AddWithValue(name, value ?? DBNull.Value);
         connection.Open();
         return command.ExecuteScalar();
+    }
+
+    /// <summary>Runs the check with the process's local time zone set to the given tz database ID.</summary>
+    public static async Task InTimeZoneAsync(string timeZoneId, Func<Task> check)
+    {
+        var previous = Environment.GetEnvironmentVariable("TZ");
+        Environment.SetEnvironmentVariable("TZ", timeZoneId);
+        TimeZoneInfo.ClearCachedData();
+        try
+        {
+            await check();
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TZ", previous);
+            TimeZoneInfo.ClearCachedData();
+        }
     }
 }
