@@ -366,11 +366,13 @@ namespace belvonix.Dashboard
                         password.Length == 0 ? null : password);
 
                     // After a rename of the signed-in account, the protection checks in the
-                    // selection, toggle and delete handlers must compare against the new name.
+                    // selection, toggle and delete handlers must compare against the new name, and
+                    // later commands and pairing codes record it.
                     if (original is not null
                         && string.Equals(original.Username, currentAdminUsername, StringComparison.OrdinalIgnoreCase))
                     {
                         currentAdminUsername = username;
+                        clientControlService.AdminUsername = currentAdminUsername;
                         AdminUsernameText.Text = currentAdminUsername;
                     }
                 }
