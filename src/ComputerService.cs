@@ -2,7 +2,7 @@
  * Lists active client PCs from the computers table, sorted by name, and decides which are online.
  * The database works out the online flag against its own UTC clock, so the client's clock plays no
  * part. Each row becomes a ComputerRecord with display-ready Status and LastSeen strings; LastSeen
- * turns the stored UTC time into this PC's local time.
+ * turns the stored UTC time into the local time of the PC that runs the dashboard.
  */
 using MySql.Data.MySqlClient;
 
