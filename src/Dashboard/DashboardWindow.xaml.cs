@@ -795,9 +795,8 @@ namespace belvonix.Dashboard
                 }
                 if (command is "restart" or "shutdown")
                 {
-                    var verb = command;
                     var confirmation = MessageBox.Show(
-                        $"Schedule {verb} for {computer.Name}? The client should display a 60-second warning.",
+                        $"Schedule {command} for {computer.Name}? The client should display a 60-second warning.",
                         "Confirm client command",
                         MessageBoxButton.YesNo,
                         MessageBoxImage.Warning);
