@@ -919,7 +919,7 @@ namespace belvonix.Dashboard
                 Owner = Application.Current.MainWindow
             };
             // MaxLength also stops typing past 12 characters.
-            var pin = new PasswordBox
+            var pinBox = new PasswordBox
             {
                 Margin = new Thickness(14, 8, 14, 12),
                 FontSize = 18,
@@ -929,8 +929,8 @@ namespace belvonix.Dashboard
             var cancelButton = new Button { Content = "Cancel", Width = 85, Height = 32, IsCancel = true, Margin = new Thickness(0, 0, 8, 12) };
             okButton.Click += (_, _) =>
             {
-                var password = pin.Password;
-                if (password.Length < 4 || password.Length > 12 || password.Any(character => !char.IsAsciiDigit(character)))
+                var pin = pinBox.Password;
+                if (pin.Length < 4 || pin.Length > 12 || pin.Any(character => !char.IsAsciiDigit(character)))
                 {
                     MessageBox.Show(dialog, "Enter a 4–12 digit PIN.", "Invalid PIN", MessageBoxButton.OK, MessageBoxImage.Warning);
                     return;
@@ -939,11 +939,11 @@ namespace belvonix.Dashboard
             };
             var root = new StackPanel();
             root.Children.Add(new TextBlock { Text = "Enter a 4–12 digit kiosk-only PIN. It never unlocks Windows.", Margin = new Thickness(14, 14, 14, 0), TextWrapping = TextWrapping.Wrap });
-            root.Children.Add(pin);
+            root.Children.Add(pinBox);
             root.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Children = { cancelButton, okButton } });
             dialog.Content = root;
             var accepted = dialog.ShowDialog() == true;
-            value = accepted ? pin.Password : string.Empty;
+            value = accepted ? pinBox.Password : string.Empty;
             return accepted;
         }
 
